@@ -36,6 +36,7 @@ namespace Ixvera.Proglibs.Ipc2 {
 						var ch = new ConnectionHandler(listener.AcceptTcpClient(), true, abbreviations);
 						ch.GetOrCreateStub(instance, type, stubFactory);
 						lock (mConnections) {
+							mConnections.RemoveAll(closed => !closed.IsConnected);
 							mConnections.Add(ch);
 						}
 						ch.Start();
