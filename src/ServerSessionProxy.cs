@@ -37,12 +37,11 @@ namespace Ixvera.IFace.Shredi {
 		public void ReleaseReferences() {
 			mDisposed = true;
 			if (mConnectionHandler.IsConnected) {
-				// Same 13-byte layout as ShredderProxy; method id 3 is this interface's remove-ref
-				// entry.
+				// Same 13-byte layout as ShredderProxy.
 				var byteStream = mConnectionHandler.Allocate(13);
 				IntMarshaller.Encode(byteStream.Writer, StubId, mConnectionHandler);
 				ByteMarshaller.Encode(byteStream.Writer, mModuleId, mConnectionHandler);
-				IntMarshaller.Encode(byteStream.Writer, 3, mConnectionHandler);
+				IntMarshaller.Encode(byteStream.Writer, (int)FunctionID.SERVERSESSION__REMOVE_REF, mConnectionHandler);
 				IntMarshaller.Encode(byteStream.Writer, mReferenceCount, mConnectionHandler);
 				var response = mConnectionHandler.Send(byteStream, true);
 				mConnectionHandler.Free(response);

@@ -56,12 +56,12 @@ namespace Ixvera.IFace.Shredi {
 			List<string> abbreviations = new List<string>();
 			abbreviations.Add("shredi");
 			var handler = sInstance.ConnectImpl("SHREDI", host, abbreviations);
-			// Connect header: 4-byte stub id, 1-byte module id, 4-byte method id, all zero here
+			// Connect header: 4-byte stub id, 1-byte module id, 4-byte method id; the ids are zero
 			// because no stub id is known yet.
 			var connectData = handler.Allocate(4 + 1 + 4);
 			IntMarshaller.Encode(connectData.Writer, 0, handler);
 			ByteMarshaller.Encode(connectData.Writer, 0, handler);
-			IntMarshaller.Encode(connectData.Writer, 0, handler);
+			IntMarshaller.Encode(connectData.Writer, (int)FunctionID.SHREDDER__CONNECT, handler);
 			var serverInfo = handler.Send(connectData, true);
 			// Decode order must mirror the stub's SHREDDER__CONNECT reply: the shredder id first,
 			// then the version string.

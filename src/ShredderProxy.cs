@@ -38,12 +38,11 @@ namespace Ixvera.IFace.Shredi {
 			// made.
 			mDisposed = true;
 			if (mConnectionHandler.IsConnected) {
-				// 13 bytes: stub id 4, module id 1, method id 4, count 4. Method id 1 is the
-				// stub's remove-ref entry.
+				// 13 bytes: stub id 4, module id 1, method id 4, count 4.
 				var byteStream = mConnectionHandler.Allocate(13);
 				IntMarshaller.Encode(byteStream.Writer, StubId, mConnectionHandler);
 				ByteMarshaller.Encode(byteStream.Writer, mModuleId, mConnectionHandler);
-				IntMarshaller.Encode(byteStream.Writer, 1, mConnectionHandler);
+				IntMarshaller.Encode(byteStream.Writer, (int)FunctionID.SHREDDER__REMOVE_REF, mConnectionHandler);
 				// Returns every reference the proxy holds in one message, matching
 				// DecreaseReferenceCount(amount) on the stub.
 				IntMarshaller.Encode(byteStream.Writer, mReferenceCount, mConnectionHandler);
