@@ -10,7 +10,7 @@ namespace Ixvera.IFace.Shredi
         private ConnectionHandler mConnectionHandler;
         private readonly IInterfaceBrokers mBrokers;
         private byte mModuleId;
-        public int StubId { get; private set; }    // *unique identifier*
+        public int StubId { get; private set; }    // unique identifier
 
         /// <summary>
         /// Counts references the server holds; the whole count is returned in one REMOVE_REF
@@ -80,7 +80,7 @@ namespace Ixvera.IFace.Shredi
         {
             // 9 bytes of header: stub id (4), module id (1) and method id (4).
             int toSendSize = 9;
-            toSendSize += BoolMarshaller.SizeOf(allDeleted);;
+            toSendSize += BoolMarshaller.SizeOf(allDeleted);
             ByteStream toSend = mConnectionHandler.Allocate(toSendSize);
             IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
             ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);

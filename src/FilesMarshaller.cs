@@ -25,11 +25,11 @@ namespace Ixvera.IFace.Shredi
         {
             // Copies the list first, so the count and the elements written come from the same
             // snapshot.
-            List<string> m_files =
+            List<string> snapshot =
                 new List<string>(files);
-            int count = m_files.Count;
+            int count = snapshot.Count;
             toSend.Write(count);
-            foreach(string val in m_files)
+            foreach(string val in snapshot)
             {
                 StringMarshaller.Encode(toSend, val, ch);
             }

@@ -249,7 +249,7 @@ namespace Ixvera.IFace.Shredi
         /// </summary>
         private void DecreaseReferenceCountLocked(int amount)
         {
-            mConnection.DecreaseStubReferenceCount(this, amount, typeof(Ixvera.IFace.Shredi.IServerSession));
+            mConnection.DecreaseStubReferenceCount(this, amount, typeof(IServerSession));
         }
     }
 }

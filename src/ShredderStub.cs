@@ -25,7 +25,7 @@ namespace Ixvera.IFace.Shredi {
 		public ByteStream Receive(ByteStream data, ConnectionHandler ch) {
 			ByteStream result = null;
 			// The module byte is read only to advance the reader to the method id.
-			byte interfaceId = ByteMarshaller.Decode(data.Reader, ch);
+			ByteMarshaller.Decode(data.Reader, ch);
 			int methodId = IntMarshaller.Decode(data.Reader, ch);
 			FunctionID functionId = (FunctionID)methodId;
 			switch (functionId) {
@@ -52,11 +52,11 @@ namespace Ixvera.IFace.Shredi {
 					// Freed once the arguments are decoded, before the user method runs, so the
 					// buffer is not held during a long call.
 					ch.Free(data);
-					IServerSession methodEffect = Instance.RegisterClient(name);
+					IServerSession session = Instance.RegisterClient(name);
 					int bufferSize = 0;
-					bufferSize += ServerSessionMarshaller.SizeOf(methodEffect);
+					bufferSize += ServerSessionMarshaller.SizeOf(session);
 					result = ch.Allocate(bufferSize);
-					ServerSessionMarshaller.Encode(result.Writer, methodEffect, ch, mBrokers);
+					ServerSessionMarshaller.Encode(result.Writer, session, ch, mBrokers);
 				} break;
 				default:
 					// An unknown method id, for example from a client built against another
